@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using BE;
 using Xunit;
 
 namespace BE.Tests
@@ -32,9 +31,10 @@ namespace BE.Tests
         {
             byte[] buffer = new byte[byteCount];
             stream.ReadTimeout = 5000;
-            for (int read = 0; read < byteCount; )
+            // A read of 0 bytes means the connection closed, so the loop ends instead of spinning.
+            for (int read = 0, count = 1; read < byteCount && count > 0; read += count)
             {
-                read += stream.Read(buffer, read, byteCount - read);
+                count = stream.Read(buffer, read, byteCount - read);
             }
             return Encoding.UTF8.GetString(buffer);
         }
