@@ -29,6 +29,8 @@ namespace BE
         static IPEndPoint p;
         private System.Net.Sockets.Socket _socket;
         private System.Net.Sockets.Socket udpSocket;
+        // A receive that timed out and still runs; the next Receive takes its data.
+        private SocketAsyncEventArgs pendingReceive;
         private static Socket soc;
         private static Stream stream;
         private static StreamReader sr;
@@ -44,6 +46,7 @@ namespace BE
             DnsEndPoint hostEntry = new DnsEndPoint(hostName, listenerPort);
             // hostName is PC ID
             // Create a stream socket
+            this.pendingReceive = null;
             this._socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 
             SocketAsyncEventArgs socketEventArg = new SocketAsyncEventArgs();
@@ -51,17 +54,20 @@ namespace BE
 
             // Inline event handler for the Completed event.
             // Note: This event handler was implemented inline in order to make this method self-contained.
-            socketEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
+            EventHandler<SocketAsyncEventArgs> completed = new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
             {
                 errorString = e.SocketError.ToString();
                 // Unblock the UI thread
                 _clientDone.Set();
             });
+            socketEventArg.Completed += completed;
 
             // Make an asynchronous Connect request over the socket
             _clientDone.Reset();
             // The wait below is reset before this call, so an earlier Set cannot end it too soon.
-            _socket.ConnectAsync(socketEventArg);
+            // False means it finished at once, such as an unknown host, and Completed is not raised.
+            if (!_socket.ConnectAsync(socketEventArg))
+                completed(_socket, socketEventArg);
 
             // Block the UI thread for a maximum of TIMEOUT_MILLISECONDS milliseconds.
             // If no response comes back within this time then proceed
@@ -116,7 +122,7 @@ namespace BE
                 // Inline event handler for the Completed event.
                 // Note: This even handler was implemented inline in order 
                 // to make this method self - contained.
-                socketEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
+                EventHandler<SocketAsyncEventArgs> completed = new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
                 {
                     if (e.SocketError == SocketError.Success)
                     {
@@ -130,18 +136,28 @@ namespace BE
                         response = e.SocketError.ToString();
                     }
 
+                    // Kept with the operation for the next call, when this one has timed out.
+                    e.UserToken = response;
                     _clientDone.Set();
                 });
+                socketEventArg.Completed += completed;
 
                 // Sets the state of the event to nonsignaled, causing threads to block
                 _clientDone.Reset();
 
-                // Make an asynchronous Receive request over the socket
-                this._socket.ReceiveAsync(socketEventArg);
+                // Make an asynchronous Receive request over the socket, unless one that timed out
+                // still runs. False means it finished at once and Completed is not raised.
+                SocketAsyncEventArgs running = this.pendingReceive ?? socketEventArg;
+                if (running == socketEventArg && !this._socket.ReceiveAsync(socketEventArg))
+                    completed(this._socket, socketEventArg);
 
                 // Block the UI thread for a maximum of TIMEOUT_MILLISECONDS milliseconds.
                 // If no response comes back within this time then proceed
-                _clientDone.WaitOne(TIMEOUT_MILLISECONDS);
+                if (running.UserToken == null)
+                    _clientDone.WaitOne(TIMEOUT_MILLISECONDS);
+                string result = running.UserToken as string;
+                this.pendingReceive = result == null ? running : null;
+                response = result ?? response;
             }
             else
             {
@@ -155,6 +171,7 @@ namespace BE
             if (this._socket != null)
             {
                 this._socket.Dispose();
+                this._socket = null;
                 this.IsConnected = false;
             }
         }
@@ -180,12 +197,13 @@ namespace BE
                 // Inline event handler for the Completed event.
                 // Note: This event handler was implemented inline in order 
                 // to make this method self-contained.
-                socketEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
+                EventHandler<SocketAsyncEventArgs> completed = new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
                 {
                     response = e.SocketError.ToString();
                     // Unblock the UI thread
                     _clientDone.Set();
                 });
+                socketEventArg.Completed += completed;
 
                 // Add the data to be sent into the buffer
                 byte[] payload = Encoding.UTF8.GetBytes(data);
@@ -196,8 +214,10 @@ namespace BE
                 // Sets the state of the event to nonsignaled, causing threads to block
                 _clientDone.Reset();
 
-                // Make an asynchronous Send request over the socket
-                this._socket.SendAsync(socketEventArg);
+                // Make an asynchronous Send request over the socket; false means it finished at once
+                // and Completed is not raised.
+                if (!this._socket.SendAsync(socketEventArg))
+                    completed(this._socket, socketEventArg);
 
                 // Block the UI thread for a maximum of TIMEOUT_MILLISECONDS milliseconds.
                 // If no response comes back within this time then proceed

@@ -59,6 +59,11 @@ namespace BE.Tests
                     SendReceiveStatus received = connection.Receive(null);
                     Assert.Equal(Status.success, received.Status);
                     Assert.Equal("réponse", received.Message);
+
+                    // Data that comes after a receive timed out goes to the next Receive.
+                    Assert.Equal("Operation Timeout", connection.Receive(null).Message);
+                    stream.Write(reply, 0, reply.Length);
+                    Assert.Equal("réponse", connection.Receive(null).Message);
                 }
             });
         }
@@ -73,6 +78,8 @@ namespace BE.Tests
             SendReceiveStatus refused = connection.Connect("localhost");
             Assert.Equal(Status.success, refused.Status);
             Assert.Equal("ConnectionRefused", refused.Message);
+            // The lookup fails at once, without raising Completed.
+            Assert.Equal("HostNotFound", connection.Connect("no.such.host.invalid").Message);
         }
 
         [Fact]
