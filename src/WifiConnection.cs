@@ -120,8 +120,8 @@ namespace BE
                 socketEventArg.SetBuffer(new Byte[MAX_BUFFER_SIZE], 0, MAX_BUFFER_SIZE);
 
                 // Inline event handler for the Completed event.
-                // Note: This even handler was implemented inline in order 
-                // to make this method self - contained.
+                // Note: This event handler was implemented inline in order 
+                // to make this method self-contained.
                 EventHandler<SocketAsyncEventArgs> completed = new EventHandler<SocketAsyncEventArgs>(delegate (object s, SocketAsyncEventArgs e)
                 {
                     if (e.SocketError == SocketError.Success)
